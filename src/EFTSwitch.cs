@@ -27,9 +27,9 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             {
                 this.eaManagement = eaManagement as EAManagementSwitch;
                 requestConstructor = new RequestConstructor();
-                // The application id is read once, when the switch is constructed. A later change
+                // The receipt width is read once, when the switch is constructed. A later change
                 // to that setting is not seen until a new EFTSwitch is created.
-                responseConstructor = new ResponseConstructor(this.eaManagement.settingsService.GetValueInt(SettingType.APPLICATION_ID));
+                responseConstructor = new ResponseConstructor(this.eaManagement.settingsService.GetValueInt(SettingType.RECEIPT_WIDTH));
             }
             else
             {

@@ -381,7 +381,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             }
             else if (code.ToUpper().Equals("FAILURE"))
             {
-                return ResultCode.Success;
+                return ResultCode.Failed;
             }
             return ResultCode.Failed;
         }
