@@ -100,6 +100,7 @@ namespace Terminal
             string text = reply == null ? string.Empty : NexoJson.Serialize(new SaleToPOIResponse { MessageHeader = header, MessagePayload = reply });
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             context.Response.ContentType = "application/json";
+            context.Response.KeepAlive = false; // no connection outlives a closed stand-in
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
         }
