@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveDex.Engine.Core;
-using MelveDex.Engine.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Engine.Domain.EFT
 {
