@@ -509,7 +509,8 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             // Gaps in the reply are filled from the request that was sent. The request already
             // passed amount and currency validation, except for voids, which check only the EFT
-            // transaction id.
+            // transaction id: a void sent without a breakdown keeps the reply's as it is.
+            if (request.AmountBreakdown == null) return response;
             if (response.AmountBreakdown == null) response.AmountBreakdown = request.AmountBreakdown;
 
             // A zero total counts as missing. For example, a reply total of 0.00 for a request of
@@ -541,7 +542,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
 
         /// <summary>
         /// A void checks only the EFT transaction id and the settings. Its amount breakdown is not
-        /// validated, although ValidateResponseData later reads it from the request.
+        /// validated; ValidateResponseData reads it from the request only when it is there.
         /// </summary>
         private async Task ValidateRequestDataAsync(VoidRequest voidRequest)
         {

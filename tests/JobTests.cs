@@ -169,6 +169,11 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
 
             response = await eft.VoidAsync(new VoidRequest { EFTTransactionId = "unknown", AmountBreakdown = breakdown });
             Assert.Equal(ResultCode.Failed, response.ResultCode);
+
+            // A void may come without a breakdown, as its checks do not ask for one.
+            purchase = await eft.PurchaseAsync(Purchase("T2"));
+            response = await eft.VoidAsync(new VoidRequest { EFTTransactionId = purchase.EFTTransactionId });
+            Assert.Equal(ResultCode.Success, response.ResultCode);
         }
 
         [Fact]

@@ -39,6 +39,14 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
         }
 
         [Fact]
+        public void PreAuthWithTipPromptKeepsItsAcquirerData()
+        {
+            var payment = (PaymentRequest)new RequestConstructor().ConstructPreAuthRequest(Purchase(0, true), "P400", "POS1").MessagePayload;
+
+            Assert.Equal("shopperReference=T1&recurringContract=RECURRING&authorisationType=PreAuth&tenderOption=AskGratuity", payment.SaleData.SaleToAcquirerData);
+        }
+
+        [Fact]
         public void AbortNamesTheServiceIdOfTheMessageBeforeIt()
         {
             var constructor = new RequestConstructor();

@@ -24,7 +24,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
                 {
                     OutputText = new[]
                     {
-                        Line("name%3DMERCHANT%20COPY%26key%3DmerchantTitle", "Bold"),
+                        Line("name=MERCHANT%20COPY&key=merchantTitle", "Bold"),
                         Line("name=Total&value=EUR+12.50&key=totalAmount"),
                         Line("key=filler"),
                         Line("name=APPROVED&key=approved")
@@ -47,6 +47,27 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Tests
             Assert.Equal(TextWeight.Normal, response.MerchantReceipt.Lines[1].Weight);
             Assert.Equal(ReceiptType.Customer, response.CustomerReceipt.ReceiptType);
             Assert.True(response.CustomerReceipt.Mandatory);
+        }
+
+        [Fact]
+        public void PaymentWithoutCardDataIsRead()
+        {
+            var payment = new PaymentResponse
+            {
+                Response = new Response { Result = "Success" },
+                PaymentResult = new PaymentResult { PaymentInstrumentData = new PaymentInstrumentData() }
+            };
+            var response = new ResponseConstructor(20).ConstructTransactionResponse(new SaleToPOIResponse { MessagePayload = payment }, TransactionType.PURCHASE);
+            Assert.Equal(ResultCode.Success, response.ResultCode);
+            Assert.Null(response.CardIssuer);
+
+            payment.Response = new Response { Result = "Failure", ErrorCondition = "Aborted" };
+            payment.PaymentResult = new PaymentResult();
+            payment.SaleData = new SaleData { SaleTransactionID = new TransactionIdentification { TransactionID = "T1" } };
+            payment.POIData = new POIData { POITransactionID = new TransactionIdentification { TransactionID = "E1" } };
+            response = new ResponseConstructor(20).ConstructTransactionResponse(new SaleToPOIResponse { MessagePayload = payment }, TransactionType.PURCHASE);
+            Assert.Equal(AuthorizationStatus.Cancelled, response.AuthorizationStatus);
+            Assert.Equal("T1", response.TransactionId);
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 				}
 				if (requestData.AskGratuity)
 				{
-					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).SaleData.SaleToAcquirerData = $"{"tenderOption"}={"AskGratuity"}";
+					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).SaleData.SaleToAcquirerData += $"&{"tenderOption"}={"AskGratuity"}";
 				}
 				return saleToPOIRequest;
 			}

@@ -248,13 +248,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                 }
 
                 // Card Issuer
-                if (!string.IsNullOrEmpty(paymentResult.PaymentInstrumentData.CardData.PaymentBrand))
+                if (!string.IsNullOrEmpty(paymentResult.PaymentInstrumentData?.CardData?.PaymentBrand))
                 {
                     transactionResponse.CardIssuer = paymentResult.PaymentInstrumentData.CardData.PaymentBrand;
                 }
 
                 // Token
-                if (!string.IsNullOrEmpty(paymentResult.PaymentInstrumentData.CardData.PaymentToken?.TokenValue))
+                if (!string.IsNullOrEmpty(paymentResult.PaymentInstrumentData?.CardData?.PaymentToken?.TokenValue))
                 {
                     transactionResponse.Token = paymentResult.PaymentInstrumentData.CardData.PaymentToken.TokenValue;
                 }
@@ -316,7 +316,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             transactionResponse.AuthorizationStatus = AuthorizationStatus.Cancelled;
             transactionResponse.ResultCode = GetResultCode(response.Result);
 
-            if (paymentResult.PaymentInstrumentData.CardData != null)
+            if (paymentResult.PaymentInstrumentData?.CardData != null)
             {
                 transactionResponse.MaskedCardNumber = paymentResult.PaymentInstrumentData.CardData.MaskedPAN;
             }
@@ -396,7 +396,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             if (methodArray != null && methodArray.Length > 0)
             {
                 String method = methodArray[0];
-                if (method.ToUpper().Equals("OFFLINEPIN"))
+                if (method.ToUpper().Equals("OFFLINEPIN") || method.ToUpper().Equals("ONLINEPIN"))
                 {
                     return EFTVerificationMethod.PIN;
                 }
@@ -463,7 +463,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                     }
 
                     // Attributes
-                    var attributes = HttpUtility.UrlDecode(line.Text).Split(new[] { '=', '&' });
+                    var attributes = Array.ConvertAll(line.Text.Split(new[] { '=', '&' }), HttpUtility.UrlDecode);
                     // 1. Type
                     for (int i = 0; i < attributes.Length; i++)
                     {
