@@ -31,14 +31,14 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Payment";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new PaymentRequest
+				saleToPOIRequest.MessagePayload = new PaymentRequest
 				{
 					SaleData = new SaleData
 					{
-						SaleReferenceID = ((BaseRequest)requestData).TransactionId,
+						SaleReferenceID = requestData.TransactionId,
 						SaleTransactionID = new TransactionIdentification
 						{
-							TransactionID = ((BaseRequest)requestData).TransactionId,
+							TransactionID = requestData.TransactionId,
 							TimeStamp = DateTime.Now
 						},
 						TokenRequestedType = "Transaction"
@@ -47,22 +47,22 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					{
 						AmountsReq = new AmountsReq
 						{
-							Currency = ((BaseRequest)requestData).AmountBreakdown.CurrencyCode.ToString(),
-							RequestedAmount = ((BaseRequest)requestData).AmountBreakdown.TotalAmount
+							Currency = requestData.AmountBreakdown.CurrencyCode.ToString(),
+							RequestedAmount = requestData.AmountBreakdown.TotalAmount
 						}
 					}
 				};
 				// CashBackAmount is only set for a positive amount, so zero or a negative amount
 				// leaves it unset.
-				if (((BaseRequest)requestData).AmountBreakdown.CashbackAmount > 0)
+				if (requestData.AmountBreakdown.CashbackAmount > 0)
 				{
-					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).PaymentTransaction.AmountsReq.CashBackAmount = ((BaseRequest)requestData).AmountBreakdown.CashbackAmount;
+					((PaymentRequest)saleToPOIRequest.MessagePayload).PaymentTransaction.AmountsReq.CashBackAmount = requestData.AmountBreakdown.CashbackAmount;
 				}
 				// The tender option asks the terminal to prompt for a tip. It is written as a
 				// key=value string for SaleToAcquirerData.
 				if (requestData.AskGratuity)
 				{
-					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).SaleData.SaleToAcquirerData = $"{"tenderOption"}={"AskGratuity"}";
+					((PaymentRequest)saleToPOIRequest.MessagePayload).SaleData.SaleToAcquirerData = "tenderOption=AskGratuity";
 				}
 				return saleToPOIRequest;
 			}
@@ -88,7 +88,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Payment";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new PaymentRequest
+				saleToPOIRequest.MessagePayload = new PaymentRequest
 				{
 					// SaleToAcquirerData is an ampersand-joined list of key=value pairs. The
 					// shopperEmail pair is added only when shopperReference is not empty, and in
@@ -96,11 +96,11 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					// on Length; the error is logged and rethrown.
 					SaleData = new SaleData
 					{
-						SaleReferenceID = ((BaseRequest)requestData).TransactionId,
-						SaleToAcquirerData = $"{"shopperReference"}={((BaseRequest)requestData).TransactionId}" + $"&{"recurringContract"}={"RECURRING"}" + $"&{"authorisationType"}={"PreAuth"}" + ((shopperReference.Length > 0) ? $"&{"shopperEmail"}={shopperReference}" : string.Empty),
+						SaleReferenceID = requestData.TransactionId,
+						SaleToAcquirerData = $"shopperReference={requestData.TransactionId}&recurringContract=RECURRING&authorisationType=PreAuth" + ((shopperReference.Length > 0) ? $"&shopperEmail={shopperReference}" : string.Empty),
 						SaleTransactionID = new TransactionIdentification
 						{
-							TransactionID = ((BaseRequest)requestData).TransactionId,
+							TransactionID = requestData.TransactionId,
 							TimeStamp = DateTime.Now
 						},
 						TokenRequestedType = ((shopperReference.Length > 0) ? "Customer" : "Transaction")
@@ -109,18 +109,18 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					{
 						AmountsReq = new AmountsReq
 						{
-							Currency = ((BaseRequest)requestData).AmountBreakdown.CurrencyCode.ToString(),
-							RequestedAmount = ((BaseRequest)requestData).AmountBreakdown.TotalAmount
+							Currency = requestData.AmountBreakdown.CurrencyCode.ToString(),
+							RequestedAmount = requestData.AmountBreakdown.TotalAmount
 						}
 					}
 				};
-				if (((BaseRequest)requestData).AmountBreakdown.CashbackAmount > 0)
+				if (requestData.AmountBreakdown.CashbackAmount > 0)
 				{
-					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).PaymentTransaction.AmountsReq.CashBackAmount = ((BaseRequest)requestData).AmountBreakdown.CashbackAmount;
+					((PaymentRequest)saleToPOIRequest.MessagePayload).PaymentTransaction.AmountsReq.CashBackAmount = requestData.AmountBreakdown.CashbackAmount;
 				}
 				if (requestData.AskGratuity)
 				{
-					((PaymentRequest)((SaleToPOIMessage)saleToPOIRequest).MessagePayload).SaleData.SaleToAcquirerData += $"&{"tenderOption"}={"AskGratuity"}";
+					((PaymentRequest)saleToPOIRequest.MessagePayload).SaleData.SaleToAcquirerData += "&tenderOption=AskGratuity";
 				}
 				return saleToPOIRequest;
 			}
@@ -144,18 +144,18 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Payment";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new PaymentRequest
+				saleToPOIRequest.MessagePayload = new PaymentRequest
 				{
 					// Same as the pre-authorisation, but originalReference carries
 					// EFTTransactionId so the final authorisation is tied to the earlier
 					// pre-authorisation. Cashback and the tip prompt are never applied here.
 					SaleData = new SaleData
 					{
-						SaleReferenceID = ((BaseRequest)requestData).TransactionId,
-						SaleToAcquirerData = $"{"shopperReference"}={((BaseRequest)requestData).TransactionId}" + $"&{"originalReference"}={((BaseRequest)requestData).EFTTransactionId}" + $"&{"recurringContract"}={"RECURRING"}" + $"&{"authorisationType"}={"FinalAuth"}" + ((shopperReference.Length > 0) ? $"&{"shopperEmail"}={shopperReference}" : string.Empty),
+						SaleReferenceID = requestData.TransactionId,
+						SaleToAcquirerData = $"shopperReference={requestData.TransactionId}&originalReference={requestData.EFTTransactionId}&recurringContract=RECURRING&authorisationType=FinalAuth" + ((shopperReference.Length > 0) ? $"&shopperEmail={shopperReference}" : string.Empty),
 						SaleTransactionID = new TransactionIdentification
 						{
-							TransactionID = ((BaseRequest)requestData).TransactionId,
+							TransactionID = requestData.TransactionId,
 							TimeStamp = DateTime.Now
 						},
 						TokenRequestedType = ((shopperReference.Length > 0) ? "Customer" : "Transaction")
@@ -164,8 +164,8 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					{
 						AmountsReq = new AmountsReq
 						{
-							Currency = ((BaseRequest)requestData).AmountBreakdown.CurrencyCode.ToString(),
-							RequestedAmount = ((BaseRequest)requestData).AmountBreakdown.TotalAmount
+							Currency = requestData.AmountBreakdown.CurrencyCode.ToString(),
+							RequestedAmount = requestData.AmountBreakdown.TotalAmount
 						}
 					}
 				};
@@ -203,14 +203,14 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Payment";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new PaymentRequest
+				saleToPOIRequest.MessagePayload = new PaymentRequest
 				{
 					SaleData = new SaleData
 					{
-						SaleReferenceID = ((BaseRequest)requestData).TransactionId,
+						SaleReferenceID = requestData.TransactionId,
 						SaleTransactionID = new TransactionIdentification
 						{
-							TransactionID = ((BaseRequest)requestData).TransactionId,
+							TransactionID = requestData.TransactionId,
 							TimeStamp = DateTime.Now
 						},
 						TokenRequestedType = null
@@ -219,8 +219,8 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					{
 						AmountsReq = new AmountsReq
 						{
-							Currency = ((BaseRequest)requestData).AmountBreakdown.CurrencyCode.ToString(),
-							RequestedAmount = ((BaseRequest)requestData).AmountBreakdown.TotalAmount
+							Currency = requestData.AmountBreakdown.CurrencyCode.ToString(),
+							RequestedAmount = requestData.AmountBreakdown.TotalAmount
 						}
 					},
 					PaymentData = new PaymentData
@@ -243,7 +243,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Reversal";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new ReversalRequest
+				saleToPOIRequest.MessagePayload = new ReversalRequest
 				{
 					// The reversal names the original transaction by the terminal's
 					// EFTTransactionId, not by the shop's TransactionId.
@@ -251,7 +251,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 					{
 						POITransactionID = new TransactionIdentification
 						{
-							TransactionID = ((BaseRequest)requestData).EFTTransactionId,
+							TransactionID = requestData.EFTTransactionId,
 							TimeStamp = DateTime.Now
 						}
 					},
@@ -272,7 +272,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 			{
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "TransactionStatus";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new TransactionStatusRequest
+				saleToPOIRequest.MessagePayload = new TransactionStatusRequest
 				{
 					// Asks for the status of this sale ID and requests both cashier and customer
 					// receipts for reprinting.
@@ -306,7 +306,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
 				string lastServiceId = LastServiceId;
 				SaleToPOIRequest saleToPOIRequest = DefaultRequest(terminalId, saleId);
 				saleToPOIRequest.MessageHeader.MessageCategory = "Abort";
-				((SaleToPOIMessage)saleToPOIRequest).MessagePayload = (MessagePayload)new AbortRequest
+				saleToPOIRequest.MessagePayload = new AbortRequest
 				{
 					// The abort refers to the last message, which it assumes was a Payment, using
 					// the sale ID passed in.
