@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Adyen.EcommLibrary;
 using Adyen.EcommLibrary.Model.Nexo;
 using Adyen.EcommLibrary.Model.Nexo.Message;
-using Adyen.EcommLibrary.Service;
 using MelveDex.Engine.Core;
 using MelveDex.Engine.Domain;
 using MelveDex.Engine.Domain.EFT;
@@ -94,7 +93,6 @@ namespace MelveDex.Engine.Plugin.AdyenCom.Switch
                 {
                     client.Config.Timeout = timeout;
 
-                    var service = new PosPaymentCloudApi(client);
                     var response = await ProcessTransactionAsync(saleToPOIRequest);
 
                     if (response.MessagePayload != null)
