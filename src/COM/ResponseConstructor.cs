@@ -28,7 +28,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
         {
             try
             {
-                if (type == TransactionType.Wipe)
+                if (type == TransactionType.VOID)
                 {
                     var reversalResponse = (ReversalResponse)adyenResponse.MessagePayload;
                     return ProcessVoidResponse(reversalResponse, type);
@@ -58,10 +58,10 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
             {
                 if ((adyenResponse.MessagePayload is TransactionStatusResponse) && ((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse != null)
                 {
-                    return ProcessVoidResponse(((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse, TransactionType.Wipe);
+                    return ProcessVoidResponse(((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.ReversalResponse, TransactionType.VOID);
                 }
                 var paymentResponse = ((TransactionStatusResponse)adyenResponse.MessagePayload).RepeatedMessageResponse.RepeatedResponseMessageBody.PaymentResponse;
-                return ProcessTransactionResponse(paymentResponse, TransactionType.Payment);
+                return ProcessTransactionResponse(paymentResponse, TransactionType.PURCHASE);
             }
             catch
             {
@@ -76,13 +76,13 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
                         if (repeatedResponse.ReversalResponse != null)
                         {
                             response.EftMessage = repeatedResponse.ReversalResponse.Response.AdditionalResponse;
-                            response.TransactionType = TransactionType.Wipe;
+                            response.TransactionType = TransactionType.VOID;
                         }
                         else if (repeatedResponse.PaymentResponse != null)
                         {
                             string paymentTypeStr = repeatedResponse.PaymentResponse.PaymentResult.PaymentType;
                             response.EftMessage = repeatedResponse.PaymentResponse.Response.AdditionalResponse;
-                            response.TransactionType = string.IsNullOrEmpty(paymentTypeStr) ? TransactionType.Payment : GetTransactionType(paymentTypeStr);
+                            response.TransactionType = string.IsNullOrEmpty(paymentTypeStr) ? TransactionType.PURCHASE : GetTransactionType(paymentTypeStr);
                         }
                         return response;
                     }
@@ -356,11 +356,11 @@ namespace MelveDex.Engine.Plugin.AdyenCom.COM
         {
             if (type.ToUpper().Equals("REFUND"))
             {
-                return TransactionType.Refund;
+                return TransactionType.REFUND;
             }
             else if (type.ToUpper().Equals("PURCHASE") || type.ToUpper().Equals("NORMAL"))
             {
-                return TransactionType.Payment;
+                return TransactionType.PURCHASE;
             }
             else
             {

@@ -37,15 +37,12 @@ namespace MelveDex.Engine.Domain.EFT
         Task<TransactionResponse> FinalizePreAuthAsync(PurchaseRequest purchaseRequest);
     }
 
-    /// <summary>
-    /// Transaction types; the plug-in spells some of them two ways, so both names carry one value.
-    /// </summary>
     public enum TransactionType
     {
         Unknown,
-        PURCHASE, Payment = PURCHASE,
-        REFUND, Refund = REFUND,
-        VOID, Wipe = VOID,
+        PURCHASE,
+        REFUND,
+        VOID,
         PRE_AUTH,
         FINALIZE_PRE_AUTH
     }
