@@ -54,7 +54,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> PurchaseAsync(PurchaseRequest purchaseRequest)
         {
-            Logger.Log(LoggingLevel.DEBUG, "PurchaseAsync()");
+            Logger.Log(LoggingLevel.Debug, "PurchaseAsync()");
 
             try
             {
@@ -68,7 +68,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 PublishProgressUpdate("Sending purchase request");
                 // The request is logged only after it passes validation, so rejected requests
                 // appear only through the error logs of the validators.
-                Logger.Log(LoggingLevel.INFO, purchaseRequest.ToString());
+                Logger.Log(LoggingLevel.Info, purchaseRequest.ToString());
                 var request = requestConstructor.ConstructPaymentRequest(
                 purchaseRequest,
                 eaManagement.settingsService.GetValueString(SettingType.DEVICE_ID),
@@ -81,7 +81,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 // returned to the caller.
                 transactionResponse = ValidateResponseData(transactionResponse, purchaseRequest);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
                 return transactionResponse;
             }
             catch (System.Exception e)
@@ -95,7 +95,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                     if (e is EAException && (e as EAException).ErrorCode == EAException.EAErrorCode.PARALLEL_TRANSACTION_ABORTED) await CancelAsync();
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 // Only exceptions that are not EngineException are wrapped as UNKNOWN, with the
                 // original kept as the inner exception. Validation errors such as
                 // EFTArgumentException reach the caller unchanged.
@@ -111,12 +111,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> PreAuthAsync(PurchaseRequest preAuthRequest)
         {
-            Logger.Log(LoggingLevel.DEBUG, "PreAuth()");
+            Logger.Log(LoggingLevel.Debug, "PreAuth()");
 
             try
             {
                 PublishProgressUpdate("Initialize PreAuth request");
-                Logger.Log(LoggingLevel.INFO, preAuthRequest.ToString());
+                Logger.Log(LoggingLevel.Info, preAuthRequest.ToString());
 
                 await ValidateRequestDataAsync(preAuthRequest);
 
@@ -131,7 +131,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 var transactionResponse = responseConstructor.ConstructTransactionResponse(response, TransactionType.PRE_AUTH);
                 transactionResponse = ValidateResponseData(transactionResponse, preAuthRequest);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
                 return transactionResponse;
             }
             catch (System.Exception e)
@@ -141,7 +141,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                     if (e is EAException && (e as EAException).ErrorCode == EAException.EAErrorCode.PARALLEL_TRANSACTION_ABORTED) await CancelAsync();
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -157,12 +157,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> FinalizePreAuthAsync(PurchaseRequest purchaseRequest)
         {
-            Logger.Log(LoggingLevel.DEBUG, "FinalizePreAuthAsync()");
+            Logger.Log(LoggingLevel.Debug, "FinalizePreAuthAsync()");
 
             try
             {
                 PublishProgressUpdate("Initialize FinalizePreAuth request");
-                Logger.Log(LoggingLevel.INFO, purchaseRequest.ToString());
+                Logger.Log(LoggingLevel.Info, purchaseRequest.ToString());
 
                 await ValidateRequestDataAsync(purchaseRequest);
 
@@ -177,7 +177,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 var transactionResponse = responseConstructor.ConstructTransactionResponse(response, TransactionType.FINALIZE_PRE_AUTH);
                 transactionResponse = ValidateResponseData(transactionResponse, purchaseRequest);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
                 return transactionResponse;
             }
             catch (System.Exception e)
@@ -187,7 +187,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                     if (e is EAException && (e as EAException).ErrorCode == EAException.EAErrorCode.PARALLEL_TRANSACTION_ABORTED) await CancelAsync();
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -203,7 +203,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> RefundAsync(RefundRequest refundRequest)
         {
-            Logger.Log(LoggingLevel.DEBUG, "RefundAsync()");
+            Logger.Log(LoggingLevel.Debug, "RefundAsync()");
 
             try
             {
@@ -211,7 +211,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 await eaManagement.PingService();
 
                 PublishProgressUpdate("Sending refund request");
-                Logger.Log(LoggingLevel.INFO, refundRequest.ToString());
+                Logger.Log(LoggingLevel.Info, refundRequest.ToString());
                 var request = requestConstructor.ConstructRefundRequest(
                 refundRequest,
                 eaManagement.settingsService.GetValueString(SettingType.DEVICE_ID),
@@ -222,7 +222,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 var transactionResponse = responseConstructor.ConstructTransactionResponse(response, TransactionType.REFUND);
                 transactionResponse = ValidateResponseData(transactionResponse, refundRequest);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
                 return transactionResponse;
             }
             catch (System.Exception e)
@@ -231,7 +231,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -244,14 +244,14 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> VoidAsync(VoidRequest voidRequest)
         {
-            Logger.Log(LoggingLevel.DEBUG, "VoidAsync()");
+            Logger.Log(LoggingLevel.Debug, "VoidAsync()");
             try
             {
                 await ValidateRequestDataAsync(voidRequest);
                 await eaManagement.PingService();
 
                 PublishProgressUpdate("Sending void request");
-                Logger.Log(LoggingLevel.INFO, voidRequest.ToString());
+                Logger.Log(LoggingLevel.Info, voidRequest.ToString());
                 var request = requestConstructor.ConstructVoidRequest(
                 voidRequest,
                 eaManagement.settingsService.GetValueString(SettingType.DEVICE_ID),
@@ -262,7 +262,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 var transactionResponse = responseConstructor.ConstructTransactionResponse(response, TransactionType.VOID);
                 transactionResponse = ValidateResponseData(transactionResponse, voidRequest);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
                 return transactionResponse;
             }
             catch (System.Exception e)
@@ -271,7 +271,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -286,7 +286,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<TransactionResponse> GetTransactionAsync(string EFTTransactionId = "")
         {
-            Logger.Log(LoggingLevel.DEBUG, "GetTransactionAsync()");
+            Logger.Log(LoggingLevel.Debug, "GetTransactionAsync()");
             try
             {
                 // There is no request object to check here, so only the settings are validated
@@ -295,7 +295,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 await eaManagement.PingService();
 
                 PublishProgressUpdate("Sending get transaction request");
-                Logger.Log(LoggingLevel.INFO, "EFTTransactionId=" + EFTTransactionId);
+                Logger.Log(LoggingLevel.Info, "EFTTransactionId=" + EFTTransactionId);
                 // The request is built only from the device and sale ids, so it always asks for
                 // the most recent transaction. EFTTransactionId is compared only after the reply
                 // arrives.
@@ -307,7 +307,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 PublishProgressUpdate("Received get transaction response");
                 var transactionResponse = responseConstructor.ConstructStatusResponse(response);
 
-                Logger.Log(LoggingLevel.INFO, transactionResponse.ToString());
+                Logger.Log(LoggingLevel.Info, transactionResponse.ToString());
 
                 // Only the terminal's last transaction can be fetched, because the request built
                 // above carries no transaction id. An empty or null id accepts whatever came back.
@@ -318,7 +318,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     // The same text is logged at CRITICAL and carried in the exception, so both
                     // show the last id and the id that was asked for.
-                    Logger.Log(LoggingLevel.CRITICAL, "Adyen only supports getting last transaction. Last EFTTransactionId: " + transactionResponse.EFTTransactionId + ". EFTTransactionId sent in: " + EFTTransactionId);
+                    Logger.Log(LoggingLevel.Critical, "Adyen only supports getting last transaction. Last EFTTransactionId: " + transactionResponse.EFTTransactionId + ". EFTTransactionId sent in: " + EFTTransactionId);
                     throw new EFTException(EFTException.EFTErrorCode.UNSUPPORTED_OPERATION, "Adyen only supports getting last transaction. Last EFTTransactionId: " + transactionResponse.EFTTransactionId + ". EFTTransactionId sent in: " + EFTTransactionId);
                 }
             }
@@ -328,7 +328,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -342,7 +342,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          */
         public async Task<string> GetLastRawTransactionDataAsync()
         {
-            Logger.Log(LoggingLevel.DEBUG, "GetLastRawTransactionDataAsync()");
+            Logger.Log(LoggingLevel.Debug, "GetLastRawTransactionDataAsync()");
             try
             {
                 await eaManagement.ValidateSettingsAsync();
@@ -366,7 +366,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -377,7 +377,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
           */
         public async Task CancelAsync()
         {
-            Logger.Log(LoggingLevel.DEBUG, "CancelAsync()");
+            Logger.Log(LoggingLevel.Debug, "CancelAsync()");
 
             try
             {
@@ -400,7 +400,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -414,7 +414,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         [System.Obsolete("Method will be depricated in version 2.0, use functions in IReport")]
         public async Task SendBatch()
         {
-            Logger.Log(LoggingLevel.DEBUG, "SendBatch()");
+            Logger.Log(LoggingLevel.Debug, "SendBatch()");
             try
             {
                 // The task body is empty, so this completes without contacting the terminal. The
@@ -429,7 +429,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -441,7 +441,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          * **/
         public async Task<SessionResponse> StartSessionAsync(string clientReferenceId)
         {
-            Logger.Log(LoggingLevel.DEBUG, "StartSessionAsync()");
+            Logger.Log(LoggingLevel.Debug, "StartSessionAsync()");
             try
             {
                 PublishProgressUpdate("Sending start session");
@@ -459,7 +459,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -470,7 +470,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
          * **/
         public async Task<SessionResponse> FinishSessionAsync()
         {
-            Logger.Log(LoggingLevel.DEBUG, "FinishSessionAsync()");
+            Logger.Log(LoggingLevel.Debug, "FinishSessionAsync()");
             try
             {
                 PublishProgressUpdate("Send end session request");
@@ -487,7 +487,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
                 {
                     throw;
                 }
-                Logger.Log(LoggingLevel.ERROR, "Unknown exception: " + e.Message);
+                Logger.Log(LoggingLevel.Error, "Unknown exception: " + e.Message);
                 throw new EFTException(EFTException.EFTErrorCode.UNKNOWN, "Unknown exception", e);
             }
         }
@@ -568,7 +568,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (amountBreakdown == null)
             {
-                Logger.Log(LoggingLevel.ERROR, "AmountBreakdown needs to have a value");
+                Logger.Log(LoggingLevel.Error, "AmountBreakdown needs to have a value");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.INVALID_OPERATION, ParamName.AMOUNT_BREAKDOWN, "AmountBreakdown needs to have a value");
             }
             AmountService.ValidateIsMissing(ParamName.TOTAL_AMOUNT, amountBreakdown.TotalAmount);
@@ -584,7 +584,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             // Only NO_VALUE is rejected here. Any other enum value, including zero, passes.
             if (currencyCode.Equals(CurrencyCode.NO_VALUE))
             {
-                Logger.Log(LoggingLevel.ERROR, "Currency code is missing");
+                Logger.Log(LoggingLevel.Error, "Currency code is missing");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.INVALID_OPERATION, ParamName.CURRENCY_CODE, "Currency code is missing");
             }
         }
@@ -594,7 +594,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             // Null and empty ids are rejected. An id made only of whitespace passes.
             if (transactionId == null || transactionId.Length == 0)
             {
-                Logger.Log(LoggingLevel.ERROR, "TransactionId missing for the request");
+                Logger.Log(LoggingLevel.Error, "TransactionId missing for the request");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.INVALID_OPERATION, ParamName.TRANSACTIONID, "TransactionId missing for the request");
             }
         }
@@ -603,7 +603,7 @@ namespace MelveDex.Engine.Plugin.AdyenCom
         {
             if (eftTransactionId == null || eftTransactionId.Length == 0)
             {
-                Logger.Log(LoggingLevel.ERROR, "EFTTransactionId missing for the request");
+                Logger.Log(LoggingLevel.Error, "EFTTransactionId missing for the request");
                 throw new EFTArgumentException(EFTException.EFTErrorCode.INVALID_OPERATION, ParamName.EFT_TRANSACTION_ID, "EFTTransactionId missing for the request");
             }
         }

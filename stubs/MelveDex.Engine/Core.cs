@@ -9,16 +9,13 @@ using MelveDex.Engine.Domain.ExternalAccessoryManagement;
 
 namespace MelveDex.Engine.Core
 {
-    /// <summary>
-    /// Log levels; the plug-in spells some of them two ways, so both names carry one value.
-    /// </summary>
     public enum LoggingLevel
     {
-        Debug, DEBUG = Debug,
-        Info, INFO = Info,
+        Debug,
+        Info,
         Warning,
-        Error, ERROR = Error,
-        Critical, CRITICAL = Critical
+        Error,
+        Critical
     }
 
     /// <summary>
