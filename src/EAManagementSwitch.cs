@@ -104,12 +104,12 @@ namespace MelveDex.Engine.Plugin.AdyenCom
             return connectionStatus;
         }
 
-        public async Task<System.Collections.Generic.Dictionary<EAMProperties, string>> GetPropertiesAsync()
+        public async Task<Dictionary<EAMProperties, string>> GetPropertiesAsync()
         {
             Logger.Log(LoggingLevel.Debug, "GetPropertiesAsync()");
             return await Task.Run(() =>
             {
-                return new System.Collections.Generic.Dictionary<EAMProperties, string>();
+                return new Dictionary<EAMProperties, string>();
             });
         }
 
